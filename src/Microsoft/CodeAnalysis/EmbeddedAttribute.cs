@@ -47,3 +47,16 @@ namespace System.Runtime.CompilerServices
         public NullableAttribute(byte[] nullableFlags) => NullableFlags = nullableFlags;
     }
 }
+
+namespace System.Runtime.CompilerServices
+{
+    internal sealed partial class NullableContextAttribute
+    {
+        public readonly byte Flag;
+    }
+
+    internal sealed partial class NullableAttribute
+    {
+        public readonly byte[] NullableFlags;
+    }
+}
