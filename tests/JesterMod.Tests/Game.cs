@@ -20,7 +20,13 @@ namespace JesterMod.Tests
 
         public Game(string? config = null)
         {
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("jestermod-").FullName);
+            string folder = Path.Combine(AppContext.BaseDirectory, "game");
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(folder).FullName);
             if (config != null)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
