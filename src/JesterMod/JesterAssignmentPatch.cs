@@ -9,7 +9,7 @@ using InnerNet;
 using Hazel;
 using UnityEngine;
 
-// Practice victory test, supported Crewmate reveal, and direction 4 vent state.
+// Practice victory test, supported Crewmate reveal, and vent state.
 // Private online hosts choose one connected ordinary Crewmate away from the table.
 // Vent state is stored on that player but replicated to everyone in role metadata;
 // it is not a public facing room or a visible "can vent" list.
@@ -35,10 +35,9 @@ internal static class JesterAssignmentPatch
     [HarmonyPostfix]
     private static void Postfix()
     {
-        // Direction 4 uses a private in-room choice. The old hidden random assignment still
-        // carries role metadata and the host's fixed vent preference. Replacing Among Us
-        // role selection itself is deliberately avoided because it would change impostor count,
-        // ability visibility, kill behavior, and mod compatibility.
+        // The hidden random assignment carries role metadata and the host's fixed vent
+        // preference. Replacing Among Us role selection itself is deliberately avoided because it
+        // would change impostor count, ability visibility, kill behavior, and mod compatibility.
         if (assignmentBroadcastForCurrentGame)
         {
             Plugin.PluginLogger?.LogInfo(
@@ -315,8 +314,8 @@ internal static class JesterExileMessagePatch
     }
 }
 
-// Safe tracker-facing diagnostic: one manual, one-shot metadata-only RPC from the
-// current host. It remains fully idle unless its keyboard shortcut is pressed.
+// Diagnostic: one manual, one-shot metadata-only RPC from the current host. It
+// remains fully idle unless its keyboard shortcut is pressed.
 [HarmonyPatch(typeof(GameStartManager), nameof(GameStartManager.Update))]
 internal static class JesterLobbyRpcProbePatch
 {
