@@ -2,11 +2,9 @@ namespace JesterMod;
 
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using AmongUs.GameOptions;
 using HarmonyLib;
 using InnerNet;
-using Hazel;
 using UnityEngine;
 
 // Practice victory test, supported Crewmate reveal, and vent state.

@@ -1,6 +1,3 @@
-using System.Linq;
-using BepInEx.Logging;
-using BepInEx.Core.Logging.Interpolation;
 using Hazel;
 using HarmonyLib;
 using InnerNet;

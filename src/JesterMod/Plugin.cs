@@ -3,10 +3,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using BepInEx.Unity.IL2CPP.Configuration;
-using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
-using Hazel;
-using InnerNet;
 using UnityEngine;
 
 namespace JesterMod

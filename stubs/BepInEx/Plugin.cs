@@ -65,23 +65,3 @@ namespace BepInEx.Logging
         private void Write(string level, object data) => Console.WriteLine($"[{level}: {SourceName}] {data}");
     }
 }
-
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    /// <summary>
-    /// Placeholder only: the plug-in imports this namespace but calls nothing in it.
-    /// </summary>
-    public static class Placeholder
-    {
-    }
-}
-
-namespace BepInEx.Core.Logging.Interpolation
-{
-    /// <summary>
-    /// Placeholder only: the plug-in imports this namespace but calls nothing in it.
-    /// </summary>
-    public static class Placeholder
-    {
-    }
-}
