@@ -238,7 +238,7 @@ namespace JesterMod
                 return;
             }
 
-            byte? exiledPlayerId = exiled == null ? (byte?)null : exiled.PlayerId;
+            byte? exiledPlayerId = exiled == null ? null : exiled.PlayerId;
             if (!IsVictoryEligible(
                     initData.voteTie,
                     Plugin.JesterPlayerId,
