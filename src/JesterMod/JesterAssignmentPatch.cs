@@ -397,7 +397,7 @@ internal static class JesterLobbyRpcProbePatch
             return;
         }
 
-        PlayerControl selected = null;
+        PlayerControl? selected = null;
 
         foreach (PlayerControl player in PlayerControl.AllPlayerControls)
         {

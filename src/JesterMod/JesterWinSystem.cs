@@ -185,7 +185,7 @@ namespace JesterMod
             Plugin.JesterVentingAllowed = false;
         }
 
-        internal static void OnVoteCompleted(NetworkedPlayerInfo exiled, bool tie)
+        internal static void OnVoteCompleted(NetworkedPlayerInfo? exiled, bool tie)
         {
             var amongUsClient = AmongUsClient.Instance;
             if (amongUsClient == null ||
